@@ -13,6 +13,7 @@ using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace Caldania.DigitalSignature
 {
@@ -21,7 +22,7 @@ namespace Caldania.DigitalSignature
         #region Card - Readers
         private static List<string> _bit4IdDllList = new List<string> { "bit4opki.dll", "bit4ipki.dll", "bit4xpki.dll" };
 
-        private const string BASE_URL_TSL = "https://eidas.agid.gov.it";
+        private static readonly string BASE_URL_TSL = System.Configuration.ConfigurationManager.AppSettings["BASE_URL_TSL"] ?? "https://eidas.agid.gov.it";
         private const string PATH_TSL = "/TL/TSL-IT.xml";
         private const int CERT_RETRIEVE_TIMEOUT = 15;
 

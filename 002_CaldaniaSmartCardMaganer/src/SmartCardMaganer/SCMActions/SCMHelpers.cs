@@ -1,4 +1,5 @@
 using Caldania.DigitalSignature;
+using Utils = Caldania.DigitalSignature.Utils;
 using System;
 using System.Collections.Generic;
 

@@ -1,0 +1,11 @@
+namespace Caldania.DigitalSignature
+{
+    public enum PINStatus
+    {
+        Ok,
+        Errato,
+        NonValido,
+        Bloccato,
+        ErroreGenerico
+    }
+}

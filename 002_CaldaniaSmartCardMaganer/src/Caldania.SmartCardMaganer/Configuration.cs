@@ -1,0 +1,26 @@
+using System.Configuration;
+
+namespace Caldania.SmartCardMaganer
+{
+    /// <summary>
+    /// Impostazioni del programma (appSettings di App.config)
+    /// </summary>
+    public class Configuration
+    {
+        public static Configuration Instance { get; } = new Configuration();
+
+        public string UpdateManifest => ConfigurationManager.AppSettings["UpdateManifest"];
+
+        public string UpdatePakage => ConfigurationManager.AppSettings["UpdatePakage"];
+
+        public int Port => int.Parse(ConfigurationManager.AppSettings["Port"]);
+    }
+
+    /// <summary>
+    /// Manifesto JSON della versione pubblicata
+    /// </summary>
+    public class UpdateManifest
+    {
+        public string Version { get; set; }
+    }
+}
