@@ -15,13 +15,12 @@ export CARD_DIR=${CARD_DIR:-/tmp/caldania-card} CARD_PIN=${CARD_PIN:-12345678}
 port=${TSL_PORT:-8765}
 card_atr=3BFF1800FF8131FE55006B02090200011101434E531131808E
 softhsm=$(ls /usr/lib/softhsm/libsofthsm2.so /usr/lib/*/softhsm/libsofthsm2.so 2>/dev/null | head -1)
-thumb() { openssl x509 -in "$1" -noout -fingerprint -sha1 | cut -d= -f2 | tr -d :; }
 
-# the previous card's certificates leave the stores
-if [ -f "$CARD_DIR/auth.crt" ]; then
-    certmgr -del -c My "$(thumb "$CARD_DIR/auth.crt")" >/dev/null 2>&1 || true
-    certmgr -del -c Trust "$(thumb "$CARD_DIR/ca.crt")" >/dev/null 2>&1 || true
-fi
+# the certificates of earlier stand-in cards leave the stores
+for store in My Trust; do
+    certmgr -list -c "$store" 2>/dev/null | awk '/Issuer Name:.*Stand-in CA/ { f = 1 } f && /Unique Hash/ { print $3; f = 0 }' |
+        while read -r hash; do certmgr -del -c "$store" "$hash" >/dev/null; done
+done
 rm -rf "$CARD_DIR"
 mkdir -p "$CARD_DIR/tokens" "$CARD_DIR/lib" "$CARD_DIR/www/TL"
 cd "$CARD_DIR"
