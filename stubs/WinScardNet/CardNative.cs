@@ -35,8 +35,12 @@ namespace WinScardNet
             var path = Environment.GetEnvironmentVariable("WINSCARD_READERS");
             var readers = new Dictionary<string, string>();
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return readers;
-            foreach (var line in File.ReadAllLines(path).Where(l => l.Contains("=")))
-                readers[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+            // read while whoever changes the file may still hold it open
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                foreach (var line in reader.ReadToEnd().Split('\n').Where(l => l.Contains("=")))
+                    readers[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+            }
             return readers;
         }
 

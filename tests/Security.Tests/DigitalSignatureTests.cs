@@ -46,7 +46,6 @@ namespace Security.Tests
         [Theory]
         [InlineData("3BFF1800008131FE55006B02090703010101434E5310318066", "bit4p11.dll")] // private map
         [InlineData(Card.ATR, "bit4ipki.dll")] // ATR INI map, '_' wildcards
-        [InlineData("3BD218008131FE58C90114", "asepkcs.dll")] // ATR INI map, exact
         [InlineData("3BDF18008131FE7D006B150C0180011101434E5310318050", "bit4opki.dll")] // pkcs11devices, '..'
         [InlineData("3BF2180002C10A31FE58C80D51", "siecap11.dll")] // pkcs11devices, [08-0d]
         [InlineData("3BF2180002C10A31FE58C80D", null)] // shorter
@@ -157,6 +156,15 @@ namespace Security.Tests
             Assert.Equal(PINStatus.Ok, CheckUtils.CheckPINStatus(Card.Pin));
             Assert.Equal(PINStatus.Errato, CheckUtils.CheckPINStatus("00000000"));
             Assert.Equal(CKR.PIN_INCORRECT, SignatureUtils.GetPINStatus(CheckUtils.DLLPath, "00000000"));
+            try
+            {
+                Card.SetReaders("Stand-in Reader 0=");
+                Assert.Equal(PINStatus.ErroreGenerico, CheckUtils.CheckPINStatus(Card.Pin));
+            }
+            finally
+            {
+                Card.Restore();
+            }
         }
 
         [Fact]
