@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace WinScardNet
 {
-    public enum SCOPE : uint { User = 0, Terminal = 1, System = 2 }
+    public enum SCOPE : uint { User = 0 }
 
     public enum WinError : uint
     {
