@@ -28,7 +28,7 @@ namespace Caldania.DigitalSignature
             string dllPath = CheckUtils.DLLPath;
             if (string.IsNullOrEmpty(dllPath)) throw new Exception("Libreria PKCS#11 della smart card non trovata");
 
-            _slot = Module.GetInstance(dllPath).GetSlotList(true).First();
+            _slot = SignatureUtils.GetTokenSlot(dllPath);
             IsInit = true;
         }
 

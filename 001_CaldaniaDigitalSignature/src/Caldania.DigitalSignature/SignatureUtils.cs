@@ -8,11 +8,16 @@ namespace Caldania.DigitalSignature
     public static class SignatureUtils
     {
         /// <summary>
-        /// Apre una sessione sul primo slot con un token presente
+        /// Primo slot con un token presente
         /// </summary>
+        internal static Slot GetTokenSlot(string dllPath)
+        {
+            return Module.GetInstance(dllPath).GetSlotList(true).First();
+        }
+
         internal static Session OpenSession(string dllPath)
         {
-            return Module.GetInstance(dllPath).GetSlotList(true).First().OpenSession(true);
+            return GetTokenSlot(dllPath).OpenSession(true);
         }
 
         /// <summary>
