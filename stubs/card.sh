@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the smart card, its reader and the AgID server (see README, "Stand-ins").
 # - the card: a SoftHSM2 token with an authentication and a signing certificate and their RSA keys,
-#   issued by a stand-in CA whose CRL distribution point is on 127.0.0.1;
+#   and a third certificate with no key usage, issued by a stand-in CA whose CRL distribution point is on 127.0.0.1;
 # - the card's PKCS#11 library: libsofthsm2.so linked under the DLL names that the ATR maps give,
 #   in a folder that PATH names after a ';' (ATRUtils splits PATH on ';', as on Windows);
 # - the reader: the readers file that WINSCARD_READERS names (one "reader name=ATR" a line);
@@ -47,6 +47,8 @@ crlDistributionPoints = URI:http://127.0.0.1:$port/ca.crl
 [sign]
 keyUsage = critical, nonRepudiation
 crlDistributionPoints = URI:http://127.0.0.1:$port/ca.crl
+[plain]
+basicConstraints = CA:false
 EOF
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -config ca.cnf \
     -extensions ca_ext -subj "/C=IT/O=Stand-in Trust Services/CN=Stand-in CA" 2>/dev/null
@@ -59,6 +61,7 @@ issue() { # name subject extensions
 issue auth "/C=IT/O=Stand-in/CN=Mario Rossi Auth" auth
 issue sign "/C=IT/O=Stand-in/CN=Mario Rossi" sign
 issue revoked "/C=IT/O=Stand-in/CN=Revoked User" sign
+issue other "/C=IT/O=Stand-in/CN=Mario Rossi Servizi" plain
 openssl ca -config ca.cnf -keyfile ca.key -cert ca.crt -revoke revoked.crt 2>/dev/null
 openssl ca -config ca.cnf -keyfile ca.key -cert ca.crt -gencrl -out ca.crl.pem 2>/dev/null
 openssl crl -in ca.crl.pem -outform DER -out www/ca.crl
@@ -83,6 +86,8 @@ for cert in auth:41555448 sign:5349474E; do
     pkcs11-tool --module "$softhsm" --token-label "Stand-in CNS" --login --pin "$CARD_PIN" \
         --write-object "$name.der" --type cert --id "$id" --label "$name" >/dev/null
 done
+pkcs11-tool --module "$softhsm" --token-label "Stand-in CNS" --login --pin "$CARD_PIN" \
+    --write-object other.der --type cert --id 4F54484552 --label other >/dev/null
 for dll in bit4ipki bit4opki bit4xpki bit4p11 asepkcs siecap11; do
     ln -s "$softhsm" "lib/$dll.dll"
 done

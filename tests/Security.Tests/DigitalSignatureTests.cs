@@ -5,6 +5,7 @@ using Org.BouncyCastle.X509;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -90,7 +91,9 @@ namespace Security.Tests
         public void ReadsTheCertificatesOnTheToken()
         {
             var certs = SignatureUtils.GetCertificates(CheckUtils.DLLPath);
-            Assert.Equal(new[] { "Mario Rossi", "Mario Rossi Auth" }, certs.Select(c => c.SubjectCN).OrderBy(n => n));
+            Assert.Equal(new[] { "Mario Rossi", "Mario Rossi Auth", "Mario Rossi Servizi" }, certs.Select(c => c.SubjectCN).OrderBy(n => n));
+            var plain = certs.Single(c => c.SubjectCN == "Mario Rossi Servizi"); // no key usage
+            Assert.False(plain.IsDigitalSignature || plain.IsNonRepudiation || plain.HasWebAuthExt);
 
             var auth = CheckUtils.GetAuthCert();
             Assert.Equal("CN=Mario Rossi Auth, O=Stand-in, C=IT", auth.Subject);
@@ -118,6 +121,18 @@ namespace Security.Tests
             Assert.True(CheckUtils.IsSignCertFromKnownCA);
             Assert.True(CheckUtils.IsAuthCertInStore);
             Assert.True(CheckUtils.IsAuthCertIssuerInStore);
+            try
+            {
+                Card.SetReaders("Stand-in Reader 0=");
+                foreach (var cached in new[] { "_lastAuthCertCached", "_lastSignCertCached" })
+                    typeof(CheckUtils).GetField(cached, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                Assert.False(CheckUtils.IsAuthCertRevoked);
+                Assert.False(CheckUtils.IsSignCertRevoked);
+            }
+            finally
+            {
+                Card.Restore();
+            }
         }
 
         [Fact]
@@ -177,7 +192,7 @@ namespace Security.Tests
             Assert.False(hub.IsPINOK);
             try
             {
-                Assert.Equal(2, hub.OpenSessionAndLogin(Card.Pin).Count);
+                Assert.Equal(3, hub.OpenSessionAndLogin(Card.Pin).Count);
                 Assert.True(hub.IsPINOK);
 
                 byte[] data = Encoding.UTF8.GetBytes("documento da firmare");

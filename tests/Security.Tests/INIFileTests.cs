@@ -67,6 +67,13 @@ namespace Security.Tests
             Assert.True(back.FindSection("Profile").Keys[0].IsComment);
             Assert.Equal("V", back.GetValue("Renamed", "K"));
             Assert.ThrowsAny<Exception>(() => back.FindSection("Other"));
+
+            // a key set in no section, in a file without a top section, stays out of the named ones
+            var noTop = new INIFile.INIFile(new MemoryStream(Encoding.UTF8.GetBytes("[A]\nx=1\n")));
+            noTop.SetValue(null, "y", "2");
+            noTop.Contents = noTop.Contents;
+            Assert.Equal("2", noTop.GetValue(null, "y"));
+            Assert.Null(noTop.FindKey("A", "y"));
         }
 
         [Fact]
@@ -76,6 +83,8 @@ namespace Security.Tests
             ini.RenameSection("Other", null);
             Assert.Equal(2, ini.Sections.Count);
             Assert.Equal("1", ini.GetValue(null, "Key"));
+            ini.RenameSection(null, null);
+            Assert.Equal("top", ini.GetValue(null, "name"));
 
             var noTop = new INIFile.INIFile(new MemoryStream(Encoding.UTF8.GetBytes("[A]\nx=1\n")));
             noTop.RenameSection("A", null);

@@ -41,7 +41,6 @@ namespace Security.Tests
             var body = JsonConvert.SerializeObject(new { Action = action, Params = pars });
             var response = client.PostAsync($"http://localhost:{port}/", new StringContent(body)).Result;
             Assert.Equal(status, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
@@ -95,7 +94,7 @@ namespace Security.Tests
             try
             {
                 var certs = login["Certificates"].OrderBy(c => (string)c["CommonName"]).ToList();
-                Assert.Equal(new[] { "Mario Rossi", "Mario Rossi Auth" }, certs.Select(c => (string)c["CommonName"]));
+                Assert.Equal(new[] { "Mario Rossi", "Mario Rossi Auth", "Mario Rossi Servizi" }, certs.Select(c => (string)c["CommonName"]));
                 Assert.True((bool)certs[0]["IsSottoscrizione"] && !(bool)certs[0]["IsAutenticazione"]);
                 Assert.True((bool)certs[1]["IsAutenticazione"] && !(bool)certs[1]["IsSottoscrizione"]);
                 Assert.True((DateTime)certs[0]["NotBefore"] < DateTime.UtcNow && (DateTime)certs[0]["NotAfter"] > DateTime.UtcNow);
@@ -184,10 +183,20 @@ namespace Security.Tests
         [Fact]
         public async Task ThePreflightAndAWrongCallAreAnswered()
         {
-            var preflight = await client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "http://localhost:18181/"));
-            Assert.Equal(HttpStatusCode.OK, preflight.StatusCode);
-            Assert.Equal("*", preflight.Headers.GetValues("Access-Control-Allow-Origin").Single());
-            Assert.Contains("POST", preflight.Headers.GetValues("Access-Control-Allow-Methods").Single());
+            const string portal = "https://portale.example.it"; // AllowedOrigins in App.config
+            var preflight = new HttpRequestMessage(HttpMethod.Options, "http://localhost:18181/");
+            preflight.Headers.Add("Origin", portal);
+            var answer = await client.SendAsync(preflight);
+            Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+            Assert.Equal(portal, answer.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Contains("POST", answer.Headers.GetValues("Access-Control-Allow-Methods").Single());
+
+            // a page of another site may not call it
+            var foreign = new HttpRequestMessage(HttpMethod.Post, "http://localhost:18181/") { Content = new StringContent("{\"Action\":\"SignInit\"}") };
+            foreign.Headers.Add("Origin", "https://altro.example.com");
+            answer = await client.SendAsync(foreign);
+            Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+            Assert.Equal("", await answer.Content.ReadAsStringAsync());
 
             Assert.Equal(99, (int)Post("Nothing", status: HttpStatusCode.BadRequest)["StatusCode"]);
             Assert.Equal(99, (int)Post("AuthGetStatus", status: HttpStatusCode.BadRequest)["StatusCode"]); // isFirefox missing

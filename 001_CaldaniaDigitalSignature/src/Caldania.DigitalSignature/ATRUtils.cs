@@ -302,8 +302,9 @@ namespace Caldania.DigitalSignature
                         return res[0];
                     return null;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Utils.Logger.Warn(ex);
                     return String.Empty;
                 }
             }
@@ -571,10 +572,10 @@ namespace Caldania.DigitalSignature
                 bool sameFilename = res1.Name.Equals(res2.Name);
                 if (sameFilename)
                 {
-                    Version sysPathVer = new System.Version(sysPathVersion.Replace(",", "."));
-                    Version dikeVer = new System.Version(dikeVersion.Replace(",", "."));
+                    System.Version.TryParse(sysPathVersion?.Replace(",", "."), out Version sysPathVer);
+                    System.Version.TryParse(dikeVersion?.Replace(",", "."), out Version dikeVer);
 
-                    if (sysPathVer > dikeVer)
+                    if (sysPathVer?.CompareTo(dikeVer) > 0) // senza versione leggibile vale quella di DiKe
                     {
                         Utils.Logger.Info("Using: " + res1.FullName);
                         return res1.FullName;

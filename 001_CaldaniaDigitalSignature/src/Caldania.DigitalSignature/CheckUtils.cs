@@ -271,7 +271,7 @@ namespace Caldania.DigitalSignature
         }
 
         public static bool IsAuthCertRevoked =>
-            CRLUtil.IsRevoked(new X509Certificate(GetAuthCert().X509CertStruct));
+            GetAuthCert() is EcoSCMCert authCert && CRLUtil.IsRevoked(new X509Certificate(authCert.X509CertStruct));
 
         public static bool IsAuthCertFromKnownCA =>
             KnownCAs.Any((ca) => ca.Equivalent(AuthCertificateIssuerName) || AuthCertificateIssuer.ToUpper().Contains("CALDANIA"));
@@ -390,7 +390,7 @@ namespace Caldania.DigitalSignature
         }
 
         public static bool IsSignCertRevoked =>
-            CRLUtil.IsRevoked(new X509Certificate(GetSignCert().X509CertStruct));
+            GetSignCert() is EcoSCMCert signCert && CRLUtil.IsRevoked(new X509Certificate(signCert.X509CertStruct));
 
         public static bool IsSignCertFromKnownCA =>
             KnownCAs.Any((ca) => ca.Equivalent(SignCertificateIssuerName) || SignCertificateIssuer.ToUpper().Contains("CALDANIA"));

@@ -74,7 +74,8 @@ namespace Caldania.DigitalSignature
             session.FindObjectsInit(new P11Attribute[] { new ObjectClassAttribute(CKO.CERTIFICATE) });
             try
             {
-                foreach (X509PublicKeyCertificate cert in session.FindObjects(2))
+                for (P11Object[] found = session.FindObjects(2); found.Length > 0; found = session.FindObjects(2)) // fino all'ultimo certificato
+                foreach (X509PublicKeyCertificate cert in found)
                 {
                     var certObjNode = Asn1Object.FromByteArray(cert.Value.Value);
 
@@ -90,8 +91,8 @@ namespace Caldania.DigitalSignature
                         IssuerCN = new CertificateName(x509CertStructure.Issuer).CommonName,
                         CertId = Encoding.ASCII.GetString(cert.Id.Value),
                         HObj = cert.hObj,
-                        IsDigitalSignature = x509Cert.GetKeyUsage()[(int)KeyUsageEnum.digitalSignature],
-                        IsNonRepudiation = x509Cert.GetKeyUsage()[(int)KeyUsageEnum.nonRepudiation],
+                        IsDigitalSignature = x509Cert.GetKeyUsage()?[(int)KeyUsageEnum.digitalSignature] ?? false,
+                        IsNonRepudiation = x509Cert.GetKeyUsage()?[(int)KeyUsageEnum.nonRepudiation] ?? false,
                         HasWebAuthExt = (x509Cert.GetExtendedKeyUsage() != null? (from ext in x509Cert.GetExtendedKeyUsage().Cast<Org.BouncyCastle.Asn1.DerObjectIdentifier>()
                                                     where ext.Id.Equals(TLSWebClientAuthentication)
                                                     select true).Any() : false)

@@ -14,6 +14,9 @@ namespace Caldania.SmartCardMaganer
         public string UpdatePakage => ConfigurationManager.AppSettings["UpdatePakage"];
 
         public int Port => int.Parse(ConfigurationManager.AppSettings["Port"]);
+
+        /// <summary>Origini (separate da virgola) delle pagine del portale che possono chiamare il servizio</summary>
+        public string[] AllowedOrigins => (ConfigurationManager.AppSettings["AllowedOrigins"] ?? "").Split(new[] { ',', ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
     }
 
     /// <summary>
@@ -22,5 +25,8 @@ namespace Caldania.SmartCardMaganer
     public class UpdateManifest
     {
         public string Version { get; set; }
+
+        /// <summary>SHA-256 (esadecimale) del pacchetto di aggiornamento</summary>
+        public string Sha256 { get; set; }
     }
 }

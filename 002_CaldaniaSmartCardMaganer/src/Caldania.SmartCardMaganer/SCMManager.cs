@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -20,7 +21,7 @@ namespace Caldania.SmartCardMaganer
 
     /// <summary>
     /// Servizio su http://localhost:porta/ chiamato dalla pagina del portale:
-    /// POST {"Action": "...", "Params": {...}}, risposta JSON
+    /// POST {"Action": "...", "Params": {...}}, risposta JSON; dal browser solo le origini in AllowedOrigins
     /// </summary>
     public class SCMManager
     {
@@ -64,7 +65,15 @@ namespace Caldania.SmartCardMaganer
         private void Answer(HttpListenerContext context)
         {
             var response = context.Response;
-            response.AddHeader("Access-Control-Allow-Origin", "*");
+            string origin = context.Request.Headers["Origin"];
+            if (origin != null && !Configuration.Instance.AllowedOrigins.Contains(origin))
+            {
+                response.StatusCode = 403; // pagina di un altro sito
+                response.Close();
+                return;
+            }
+            if (origin != null)
+                response.AddHeader("Access-Control-Allow-Origin", origin);
             if (context.Request.HttpMethod == "OPTIONS")
             {
                 response.AddHeader("Access-Control-Allow-Methods", "POST, OPTIONS");

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -137,9 +138,12 @@ namespace Caldania.SmartCardMaganer
                     {
                         _status = "Scaricamento pacchetto...";
 
-                        // Scarica il pacchetto di update
+                        // Scarica il pacchetto di update e lo confronta con lo SHA-256 del manifesto
+                        byte[] pack = readData(Configuration.Instance.UpdatePakage);
+                        if (!BitConverter.ToString(SHA256.Create().ComputeHash(pack)).Replace("-", "").Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+                            throw new Exception("il pacchetto scaricato non corrisponde al manifesto");
                         Directory.CreateDirectory(Path.Combine(mainDirectory, "Temp"));
-                        File.WriteAllBytes(Path.Combine(mainDirectory, @"Temp\pack.zip"), readData(Configuration.Instance.UpdatePakage));
+                        File.WriteAllBytes(Path.Combine(mainDirectory, @"Temp\pack.zip"), pack);
 
                         _status = "Estrazione pacchetto..";
                         _progression = 50;

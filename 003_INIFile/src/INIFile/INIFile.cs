@@ -253,7 +253,7 @@ namespace INIFile
             catch (SectionNotFoundException)
             {
                 s = new Section(SectionName);
-                Sections.Add(s);
+                Sections.Insert(SectionName == null ? 0 : Sections.Count, s); // the unnamed section is saved first, without a header
             }
 
             var k = s.FindKey(KeyName);
@@ -348,7 +348,7 @@ namespace INIFile
             var s = FindSection(SectionName);
             if (s == null) return;
 
-            if (NewName == null)
+            if (NewName == null && s.Name != null)
             {
                 if (Sections[0].Name == null)
                 {
