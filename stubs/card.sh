@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the smart card, its reader and the AgID server (see README, "Stand-ins").
 # - the card: a SoftHSM2 token with an authentication and a signing certificate and their RSA keys,
-#   and a third certificate with no key usage, issued by a stand-in CA whose CRL distribution point is on 127.0.0.1;
+#   and a third with no key usage, all issued by a stand-in CA whose CRL distribution point is on 127.0.0.1;
 # - the card's PKCS#11 library: libsofthsm2.so linked under the DLL names that the ATR maps give,
 #   in a folder that PATH names after a ';' (ATRUtils splits PATH on ';', as on Windows);
 # - the reader: the readers file that WINSCARD_READERS names (one "reader name=ATR" a line);
@@ -80,14 +80,12 @@ EOF
 printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$CARD_DIR" > softhsm2.conf
 export SOFTHSM2_CONF=$CARD_DIR/softhsm2.conf
 softhsm2-util --init-token --free --label "Stand-in CNS" --so-pin 87654321 --pin "$CARD_PIN" >/dev/null
-for cert in auth:41555448 sign:5349474E; do
+for cert in auth:41555448 sign:5349474E other:4F54484552; do
     name=${cert%%:*} id=${cert##*:}
     softhsm2-util --import "$name.key" --token "Stand-in CNS" --label "$name" --id "$id" --pin "$CARD_PIN" >/dev/null
     pkcs11-tool --module "$softhsm" --token-label "Stand-in CNS" --login --pin "$CARD_PIN" \
         --write-object "$name.der" --type cert --id "$id" --label "$name" >/dev/null
 done
-pkcs11-tool --module "$softhsm" --token-label "Stand-in CNS" --login --pin "$CARD_PIN" \
-    --write-object other.der --type cert --id 4F54484552 --label other >/dev/null
 for dll in bit4ipki bit4opki bit4xpki bit4p11 asepkcs siecap11; do
     ln -s "$softhsm" "lib/$dll.dll"
 done
