@@ -103,26 +103,26 @@ namespace Caldania.SmartCardMaganer.SCMActions
         {
             try
             {
-                var sttus = StatusType.Success;
+                var status = StatusType.Success;
                 var checks = new List<CheckStatus>();
 
-                if (SCMAuthActions.GetStatusCommon(ref sttus, checks, StatusType.Error, new Dictionary<string, string>()))
+                if (SCMAuthActions.GetStatusCommon(ref status, checks, StatusType.Error, new Dictionary<string, string>()))
                 {
                     #region Esistenza dei certificati di firma
                     var ck = checks.AddCheck("Certificato di firma");
-                    if (ck.TryGet(() => CheckUtils.HasSignCertificate, StatusType.Error, ref sttus))
+                    if (ck.TryGet(() => CheckUtils.HasSignCertificate, StatusType.Error, ref status))
                     {
                         ck.Message = $"Trovato certificato <i>{ck.TryGet(() => CheckUtils.GetSignCert().SubjectCN.Truncate(20))}</i>";
 
                         #region Data di scadenza del certificato di firma
                         ck = checks.AddCheck("Scadenza del certificato di firma");
-                        if (ck.TryGet(() => CheckUtils.IsSignCertValid, StatusType.Error, ref sttus))
+                        if (ck.TryGet(() => CheckUtils.IsSignCertValid, StatusType.Error, ref status))
                         {
                             ck.Message = $"Certificato non scaduto {ck.TryGet(() => CheckUtils.GetSignCert().Validity)}";
 
                             #region Presenza della CA di firma nell'elenco pubblico
                             ck = checks.AddCheck("CA del certificato di firma");
-                            if ((CheckUtils.HasKnownCAs && ck.TryGet(() => CheckUtils.IsSignCertFromKnownCA, StatusType.Error, ref sttus)) || !CheckUtils.HasKnownCAs)
+                            if ((CheckUtils.HasKnownCAs && ck.TryGet(() => CheckUtils.IsSignCertFromKnownCA, StatusType.Error, ref status)) || !CheckUtils.HasKnownCAs)
                             {
                                 if (CheckUtils.HasKnownCAs)
                                 {
@@ -131,13 +131,13 @@ namespace Caldania.SmartCardMaganer.SCMActions
                                 else
                                 {
                                     ck.StatusCode = StatusType.Warning;
-                                    if (sttus == StatusType.Success) sttus = StatusType.Warning;
+                                    if (status == StatusType.Success) status = StatusType.Warning;
                                     ck.Message = $"Impossibile verificare se la CA <i>{ck.TryGet(() => CheckUtils.GetSignCert().IssuerCN)}</i> è riconosciuta da AgID";
                                 }
 
                                 #region Stato di revoca
                                 ck = checks.AddCheck("Revoca del certificato di firma");
-                                if (ck.TryGet(() => !CheckUtils.IsSignCertRevoked, StatusType.Error, ref sttus))
+                                if (ck.TryGet(() => !CheckUtils.IsSignCertRevoked, StatusType.Error, ref status))
                                 {
                                     ck.Message = $"Certificato non revocato";
                                 }
@@ -178,7 +178,7 @@ namespace Caldania.SmartCardMaganer.SCMActions
                     #endregion
                 }
 
-                return new GetStatusResult() { StatusCode = Status.Success, CheckStatusCode = sttus, Checks = checks };
+                return new GetStatusResult() { StatusCode = Status.Success, CheckStatusCode = status, Checks = checks };
             }
             catch (Exception ex)
             {
