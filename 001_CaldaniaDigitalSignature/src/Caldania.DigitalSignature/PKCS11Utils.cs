@@ -5,6 +5,7 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
@@ -13,7 +14,7 @@ namespace Caldania.DigitalSignature
     public class PKCS11Utils
     {
         #region CachedCert Cache
-        private static System.Collections.Generic.List<EcoSCMCert> _listCachedCerts = null;
+        private static List<EcoSCMCert> _listCachedCerts = null;
         private static DateTime _lastTimeStampCert = DateTime.MinValue;
         private const int CERT_RETRIEVE_TIMEOUT = 15; // 15 secondi
         private static bool _NeedReload = true;
@@ -48,7 +49,7 @@ namespace Caldania.DigitalSignature
         }
 
         #region Get certs + ExtendedKeyUsage
-        public static System.Collections.Generic.List<EcoSCMCert> GetAllCerts(Session session, bool bOnlyNonRepudiation)
+        public static List<EcoSCMCert> GetAllCerts(Session session, bool bOnlyNonRepudiation)
         {
             lock (sm_Sync)
             {
@@ -65,11 +66,11 @@ namespace Caldania.DigitalSignature
         private static object sm_Sync = new object();
 
         private const string TLSWebClientAuthentication = "1.3.6.1.5.5.7.3.2";
-        private const string SmartCardLogn = "1.3.6.1.4.1.311.20.2.2";
+        private const string SmartCardLogon = "1.3.6.1.4.1.311.20.2.2";
 
-        public static System.Collections.Generic.List<EcoSCMCert> _getAllCerts(Session session)
+        public static List<EcoSCMCert> _getAllCerts(Session session)
         {
-            var allCerts = new System.Collections.Generic.List<EcoSCMCert>();
+            var allCerts = new List<EcoSCMCert>();
 
             session.FindObjectsInit(new P11Attribute[] { new ObjectClassAttribute(CKO.CERTIFICATE) });
             try
@@ -93,7 +94,7 @@ namespace Caldania.DigitalSignature
                         HObj = cert.hObj,
                         IsDigitalSignature = x509Cert.GetKeyUsage()?[(int)KeyUsageEnum.digitalSignature] ?? false,
                         IsNonRepudiation = x509Cert.GetKeyUsage()?[(int)KeyUsageEnum.nonRepudiation] ?? false,
-                        HasWebAuthExt = (x509Cert.GetExtendedKeyUsage() != null? (from ext in x509Cert.GetExtendedKeyUsage().Cast<Org.BouncyCastle.Asn1.DerObjectIdentifier>()
+                        HasWebAuthExt = (x509Cert.GetExtendedKeyUsage() != null? (from ext in x509Cert.GetExtendedKeyUsage().Cast<DerObjectIdentifier>()
                                                     where ext.Id.Equals(TLSWebClientAuthentication)
                                                     select true).Any() : false)
                     };
@@ -123,7 +124,7 @@ namespace Caldania.DigitalSignature
             foreach (RSAPrivateKey rsaKey in session.FindObjects(10))
             {
 
-                var sKeyID = Encoding.ASCII.GetString((rsaKey as Net.Sf.Pkcs11.Objects.Key).Id.Value);
+                var sKeyID = Encoding.ASCII.GetString(rsaKey.Id.Value);
                 Utils.Logger.Info($"\trsaKey, Id: {sKeyID}, Label: {rsaKey.Label}, HKey: {rsaKey.hObj:X}");
                 if (sKeyID.Equals(signerCert.CertId))
                 {
